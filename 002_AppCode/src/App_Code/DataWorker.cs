@@ -149,7 +149,7 @@ public class DataWorker
                     }
                     callerEntry.Num = makeCanonicalNumber(entry.CallingNumber, userData);
                     callerEntry.State = ResolveCallState(entry.State);
-                    callerEntry.Viewed = entry.Viewed ? 1 : 0;
+                    callerEntry.Viewed = (short)(entry.Viewed ? 1 : 0);
                     caller_list.Data.Add(callerEntry);
                 }
             }

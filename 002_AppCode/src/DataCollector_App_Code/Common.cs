@@ -265,7 +265,7 @@ static public class Common
     static public String applyNameFilter(String s_Name)
     {
 
-        foreach (SWConfigDataSharedLib.Settings.FiltersRow row in DataCollector.ms_Config.Settings.Filters.Rows)
+        foreach (Settings.FiltersRow row in DataCollector.ms_Config.Settings.Filters.Rows)
         {
             if (s_Name.Contains(row.Value))
             {

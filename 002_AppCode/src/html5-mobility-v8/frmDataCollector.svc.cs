@@ -12,7 +12,6 @@ using SWConfigDataSharedLib.Tracing;
 using SWConfigDataSharedLib.Security;
 using System.ServiceModel.Activation;
 using System.Reflection;
-using IpPbxCDSClientLib;
 
 [ServiceBehavior]
 [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Required)]
@@ -239,7 +238,7 @@ public class DataCollector : IDataCollector
             }
             else
             {
-                if (ms_lDataWorker[int.Parse(serverId)].State == DataWorker.ServiceState.Unknown)
+                if (ms_lDataWorker[int.Parse(serverId)].State == DataWorker.ServiceState.Starting)
                 {
                     SendResponseCode(HttpStatusCode.ServiceUnavailable, "Service Unavailable", "Try again in a few seconds!", "Login");
                     return false;
