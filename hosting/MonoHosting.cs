@@ -43,6 +43,11 @@ public class HttpContextServiceHostFactory : ServiceHostFactory
                     foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
                     {
                         operation.CallContextInitializers.Add(this);
+                        MethodInfo method = serviceDescription.ServiceType.GetMethod(operation.Name);
+                        if (method != null && method.ReturnType == typeof(void))
+                        {
+                            operation.CallContextInitializers.Add(new EmptyReplyInitializer());
+                        }
                     }
                 }
             }
@@ -81,6 +86,24 @@ public class HttpContextServiceHostFactory : ServiceHostFactory
         }
     }
     #endregion HttpContextBehavior
+
+    #region EmptyReplyInitializer
+    /// <summary>
+    /// A void operation answers without a body: Mono fails writing an empty one.
+    /// </summary>
+    private class EmptyReplyInitializer : ICallContextInitializer
+    {
+        public object BeforeInvoke(InstanceContext instanceContext, IClientChannel channel, Message message)
+        {
+            System.ServiceModel.Web.WebOperationContext.Current.OutgoingResponse.SuppressEntityBody = true;
+            return null;
+        }
+
+        public void AfterInvoke(object correlationState)
+        {
+        }
+    }
+    #endregion EmptyReplyInitializer
 }
 
 /// <summary>
