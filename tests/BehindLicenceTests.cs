@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -195,5 +196,33 @@ public class BehindLicenceTests : IClassFixture<WorkerFixture>
 
         File.WriteAllText(path, File.ReadAllText(path).Replace("<Password>", "<Password>#"));
         Assert.False(new Config().Read(path));
+    }
+}
+
+public class StartupTests
+{
+    [Fact]
+    public void InitializerStartsTheWorkersAndCloseStopsThem()
+    {
+        string dir = TestSetup.NewDir();
+        TestSetup.WriteConfig(dir, "pbx.xml");
+        StringWriter trace = new StringWriter();
+        TextWriterTraceListener listener = new TextWriterTraceListener(trace);
+        Trace.Listeners.Add(listener);
+        string currentDirectory = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = dir;
+            DataCollector.Initializer();
+            TestSetup.WaitFor(() => trace.ToString().Contains("DataWorker Init complete") && trace.ToString().Contains("Checksum generated"));
+            Assert.Contains("Init completed", trace.ToString());
+            DataCollector.Close();
+            Assert.Contains("DataCollector stopped!", trace.ToString());
+        }
+        finally
+        {
+            Environment.CurrentDirectory = currentDirectory;
+            Trace.Listeners.Remove(listener);
+        }
     }
 }

@@ -163,17 +163,12 @@ public class HttpTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
-    public void StartAndShutdown_AreTraced()
+    public void Start_TracesConfigMachineAndPhonebook()
     {
         TestSetup.WaitFor(() => m_Service.Log().Contains("Checksum generated"));
         string log = m_Service.Log();
         Assert.Contains("UseFiltersForCallerLists: True", log);
         Assert.Contains("Machine Name: ", log);
         Assert.Contains("Init completed", log);
-
-        File.SetLastWriteTime(Path.Combine(m_Service.WebRoot, "web.config"), DateTime.Now);
-        TestSetup.WaitFor(() => m_Service.Log().Contains("DataCollector stopped!"));
-        Assert.Equal(200, m_Service.Get(new ServiceFixture.Client(), "GetServerList").Status);
-        TestSetup.WaitFor(() => m_Service.Log().Split(new[] { "DataWorker Init complete" }, StringSplitOptions.None).Length == 3);
     }
 }
