@@ -124,10 +124,8 @@ namespace SWConfigDataClientLib.Proxies.ComplexDataTypes
     {
         public Feature(string name)
         {
-            Name = name;
         }
 
-        public string Name { get; set; }
         public bool Licensed { get; set; }
         public bool Enabled { get; set; }
     }
@@ -199,20 +197,40 @@ namespace SWConfigDataClientLib.Proxies.PhoneClient
     {
         internal Dictionary<string, string> m_Values = new Dictionary<string, string>();
 
-        private string Get(string name)
+        public string FwdOnBusyNumber
         {
-            string value;
-            m_Values.TryGetValue(name, out value);
-            return value;
+            set { m_Values["busyNumber"] = value; }
         }
 
-        public string FwdOnBusyNumber { get { return Get("busyNumber"); } set { m_Values["busyNumber"] = value; } }
-        public int bFwdOnBusy { get { return int.Parse(Get("busyOn")); } set { m_Values["busyOn"] = value.ToString(); } }
-        public string FwdOnNoAnswerNumber { get { return Get("noReplyNumber"); } set { m_Values["noReplyNumber"] = value; } }
-        public int FwdOnNoAnswerTimeout { get { return int.Parse(Get("noReplyTimeout")); } set { m_Values["noReplyTimeout"] = value.ToString(); } }
-        public int bFwdOnNoAnswer { get { return int.Parse(Get("noReplyOn")); } set { m_Values["noReplyOn"] = value.ToString(); } }
-        public string DefaultFwdNumber { get { return Get("unconditionalNumber"); } set { m_Values["unconditionalNumber"] = value; } }
-        public int bDefaultFwd { get { return int.Parse(Get("unconditionalOn")); } set { m_Values["unconditionalOn"] = value.ToString(); } }
+        public int bFwdOnBusy
+        {
+            set { m_Values["busyOn"] = value.ToString(); }
+        }
+
+        public string FwdOnNoAnswerNumber
+        {
+            set { m_Values["noReplyNumber"] = value; }
+        }
+
+        public int FwdOnNoAnswerTimeout
+        {
+            set { m_Values["noReplyTimeout"] = value.ToString(); }
+        }
+
+        public int bFwdOnNoAnswer
+        {
+            set { m_Values["noReplyOn"] = value.ToString(); }
+        }
+
+        public string DefaultFwdNumber
+        {
+            set { m_Values["unconditionalNumber"] = value; }
+        }
+
+        public int bDefaultFwd
+        {
+            set { m_Values["unconditionalOn"] = value.ToString(); }
+        }
     }
 
     public class UserNumberMappingViewEntry

@@ -71,6 +71,15 @@ public class BehindLicenceTests : IClassFixture<WorkerFixture>
     }
 
     [Fact]
+    public void GetCurrentUserData_HoldsNumbersGroupsAndPrefixesButNoLicence()
+    {
+        UserData anna = m_Fixture.Anna;
+        Assert.Equal("2 anna.meier 49 231 0 00 0 False", anna.UserId + " " + anna.Username + " " + anna.CountryCode + " " + anna.AreaCode + " " + anna.Plap + " " + anna.IntPrefix + " " + anna.LongDistPrefix + " " + anna.IsMobilityUser);
+        Assert.Equal("201 +49231555201", anna.UserNumbers.Single().InternalNumber + " " + string.Join(" ", anna.UserNumbers.Single().PublicNumbers));
+        Assert.Equal("Sales 250 +49231555250", anna.GroupNumbers.Single().Name + " " + anna.GroupNumbers.Single().InternalNumber + " " + string.Join(" ", anna.GroupNumbers.Single().PublicNumbers));
+    }
+
+    [Fact]
     public void GetForwardings_ReadsNumbersVoicemailAndUnsetValues()
     {
         Assert.Equal(new[] { "Busy 202 -1 1 True", "NoReply  20 0 False", "Unconditional  -1 0 False" }, Forwardings("2"));

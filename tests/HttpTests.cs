@@ -55,6 +55,7 @@ public class ServiceFixture : IDisposable
     {
         Process.Start("kill", m_Start.Id.ToString()).WaitForExit();
         m_Start.WaitForExit(20000);
+        Directory.Delete(WebRoot, true);
     }
 
     public class Client
