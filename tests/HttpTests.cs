@@ -49,6 +49,7 @@ public class ServiceFixture : IDisposable
         info.EnvironmentVariables["FCGI_PORT"] = FreePort().ToString();
         m_Start = Process.Start(info);
         TestSetup.WaitFor(() => Get(new Client(), "GetServerList").Status == 200, 60);
+        TestSetup.WaitFor(() => Log().Contains("DataWorker Init complete") && Log().Contains("DataWorker Init failed"));
     }
 
     public void Dispose()
