@@ -1,5 +1,5 @@
-// Hosting of the DataCollector service on Mono's ASP.NET: HttpContext.Current and the session
-// in every WCF operation (see the README).
+// Hosting of the DataCollector service on Mono's ASP.NET: HttpContext.Current (also in the service's
+// constructor) and the session in every WCF operation, and bodiless replies of void operations (see the README).
 using System;
 using System.Collections.ObjectModel;
 using System.Reflection;
