@@ -399,7 +399,7 @@ namespace SWConfigDataClientLib.Proxies.PhoneClient
                 {
                     UserPhoneCallListEntry call = new UserPhoneCallListEntry();
                     call.DateTimeUTC = new SDateTime(Pbx.Utc(c));
-                    call.DateTimeLocal = new SDateTime(DateTime.Parse((string)c.Attribute("local"), System.Globalization.CultureInfo.InvariantCulture));
+                    call.DateTimeLocal = new SDateTime(Pbx.Local(c));
                     call.CallingName = (string)c.Attribute("name");
                     call.CallingNumber = (string)c.Attribute("number");
                     call.State = (SPCState)Enum.Parse(typeof(SPCState), (string)c.Attribute("state"));
@@ -421,7 +421,7 @@ namespace SWConfigDataClientLib.Proxies.PhoneClient
                     RedialItemEntry item = new RedialItemEntry();
                     item.Id = (int)r.Attribute("id");
                     item.DateTimeUTC = new SDateTime(Pbx.Utc(r));
-                    item.DateTimeLocal = new SDateTime(DateTime.Parse((string)r.Attribute("local"), System.Globalization.CultureInfo.InvariantCulture));
+                    item.DateTimeLocal = new SDateTime(Pbx.Local(r));
                     item.Name = (string)r.Attribute("name");
                     item.Number = (string)r.Attribute("number");
                     items.Add(item);

@@ -220,5 +220,10 @@ namespace SWConfigDataClientLib
         {
             return DateTime.Parse((string)e.Attribute("utc"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
+
+        public static DateTime Local(XElement e)
+        {
+            return DateTime.Parse((string)e.Attribute("local"), CultureInfo.InvariantCulture);
+        }
     }
 }
