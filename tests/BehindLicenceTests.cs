@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
@@ -166,6 +168,13 @@ public class BehindLicenceTests : IClassFixture<WorkerFixture>
         Assert.True(phonebook.Checksum > 0);
         Assert.Equal(phonebook.Checksum, m_Fixture.Phonebook.States.Checksum);
         Assert.Equal(phonebook.Data.Count, m_Fixture.Phonebook.States.States.Count);
+
+        DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(PBXPhonebook));
+        MemoryStream json = new MemoryStream();
+        serializer.WriteObject(json, phonebook);
+        json.Position = 0;
+        PBXPhonebook read = (PBXPhonebook)serializer.ReadObject(json);
+        Assert.Equal("201 | +49231555201 +491701234567", string.Join(" ", read.Data[1].INum) + " | " + string.Join(" ", read.Data[1].PNum));
     }
 
     [Fact]
@@ -187,6 +196,31 @@ public class BehindLicenceTests : IClassFixture<WorkerFixture>
     }
 
     [Fact]
+    public void PBXPhonebook_AFailedFirstBuildIsRetriedOnReload()
+    {
+        string file = Path.Combine(m_Fixture.Dir, "pbx-retry.xml");
+        string data = File.ReadAllText(Path.Combine(m_Fixture.Dir, "pbx.xml"));
+        File.WriteAllText(file, data.Replace("name=\"Dora Nonumber\" ", ""));
+        DataCollector.ms_Config.Settings.Logins.Rows.Add("PBX retry", "admin", "secret", file, "209", false);
+        StringWriter trace = new StringWriter();
+        TextWriterTraceListener listener = new TextWriterTraceListener(trace);
+        Trace.Listeners.Add(listener);
+        try
+        {
+            PBXPhonebookWorker worker = new PBXPhonebookWorker(DataCollector.ms_Config.Settings.Logins.Rows.Count - 1);
+            TestSetup.WaitFor(() => Regex.Matches(trace.ToString(), "PBXPhonebook building failed!").Count == 2);
+            File.WriteAllText(file + ".new", data);
+            File.Copy(file + ".new", file, true);
+            TestSetup.WaitFor(() => worker.isReady);
+            Assert.Equal(m_Fixture.Phonebook.Phonebook.Data.Select(e => e.Name), worker.Phonebook.Data.Select(e => e.Name));
+        }
+        finally
+        {
+            Trace.Listeners.Remove(listener);
+        }
+    }
+
+    [Fact]
     public void GetPictureList_NamesOfThePictureFiles()
     {
         Assert.Equal(new[] { "administrator", "anna-meier" }, DataCollector.ms_lUserPictures.OrderBy(p => p));
@@ -202,6 +236,8 @@ public class BehindLicenceTests : IClassFixture<WorkerFixture>
         Config config = new Config();
         Assert.True(config.Read(path));
         Assert.Equal("admin secret 200", config.Settings.Logins[0].Username + " " + config.Settings.Logins[0].Password + " " + config.IpPbxServerList[0].MemNumber);
+        Assert.False(config.Write(Path.Combine(dir, "missing", "datacollector.config")));
+        Assert.Equal("admin secret", config.Settings.Logins[0].Username + " " + config.Settings.Logins[0].Password);
 
         File.WriteAllText(path, File.ReadAllText(path).Replace("<Password>", "<Password>#"));
         Assert.False(new Config().Read(path));

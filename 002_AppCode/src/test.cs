@@ -42,6 +42,16 @@ public class PBXPhonebookEntry : IComparable
         m_PublicNumbers = null;
     }
 
+    /// <summary>
+    /// The serializer does not call the constructor: create the dictionaries that INum and PNum fill.
+    /// </summary>
+    [OnDeserializing]
+    private void OnDeserializing(StreamingContext context)
+    {
+        m_InternalNumbers = new Dictionary<long, string>();
+        m_PublicNumbers = new Dictionary<long, string>();
+    }
+
     [DataMember]
     public int Id
     {

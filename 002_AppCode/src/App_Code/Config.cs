@@ -101,12 +101,17 @@ public class Config
                 m_Settings.Logins[x].Password = Common.EncryptString(m_Settings.Logins[x].Password);
             }
 
-            m_Settings.WriteXml(xmlfile);
-
-            for (int x = 0; x < m_Settings.Logins.Rows.Count; x++)
+            try
             {
-                m_Settings.Logins[x].Username = Common.DecryptString(m_Settings.Logins[x].Username);
-                m_Settings.Logins[x].Password = Common.DecryptString(m_Settings.Logins[x].Password);
+                m_Settings.WriteXml(xmlfile);
+            }
+            finally
+            {
+                for (int x = 0; x < m_Settings.Logins.Rows.Count; x++)
+                {
+                    m_Settings.Logins[x].Username = Common.DecryptString(m_Settings.Logins[x].Username);
+                    m_Settings.Logins[x].Password = Common.DecryptString(m_Settings.Logins[x].Password);
+                }
             }
 
             return true;

@@ -318,19 +318,19 @@ public class DataWorker
                 number = number.Substring(userData.Plap.Length);
             }
 
-            firstPartNumber = number.Substring(0, userData.IntPrefix.Length);
+            firstPartNumber = number.Substring(0, Math.Min(number.Length, userData.IntPrefix.Length));
             if (firstPartNumber == userData.IntPrefix)
             {
                 return "+" + number.Substring(userData.IntPrefix.Length);
             }
 
-            firstPartNumber = number.Substring(0, userData.LongDistPrefix.Length);
+            firstPartNumber = number.Substring(0, Math.Min(number.Length, userData.LongDistPrefix.Length));
             if (firstPartNumber == userData.LongDistPrefix)
             {
                 return "+" + userData.CountryCode + number.Substring(userData.LongDistPrefix.Length);
             }
 
-            firstPartNumber = number.Substring(0, 2);
+            firstPartNumber = number.Substring(0, Math.Min(number.Length, 2));
             if (firstPartNumber == "11")
             {
                 return number;

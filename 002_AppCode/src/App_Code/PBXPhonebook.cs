@@ -38,6 +38,15 @@ public class PBXPhonebook
         m_PbxPhonebook = null;
         m_PbxPhonebookStates = null;
     }
+
+    /// <summary>
+    /// The serializer does not call the constructor: create the collection that Data fills.
+    /// </summary>
+    [OnDeserializing]
+    private void OnDeserializing(StreamingContext context)
+    {
+        m_PbxPhonebook = new PBXPhonebookCollection<long, PBXPhonebookEntry>();
+    }
     #endregion Constructors
 
     #region Private Member
@@ -140,14 +149,14 @@ public class PBXPhonebook
     {
         foreach (PBXPhonebookEntry entry in m_PbxPhonebook.Values)
         {
-            if (type == PBXPhonebook.NumberType.Internal)
+            if (type == PBXPhonebook.NumberType.Internal || type == PBXPhonebook.NumberType.All)
             {
                 if (entry.InternalNumbers.ContainsKey(numRefId))
                 {
                     return entry.RefId;
                 }
             }
-            else if (type == PBXPhonebook.NumberType.Public)
+            if (type == PBXPhonebook.NumberType.Public || type == PBXPhonebook.NumberType.All)
             {
                 if (entry.PublicNumbers.ContainsKey(numRefId))
                 {

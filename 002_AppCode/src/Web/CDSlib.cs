@@ -28,7 +28,7 @@ public class CDSlib
 
   private bool m_Connected = false;
   private bool m_isPBXPhonebookThread = false;
-  private bool m_isErrorFree = false;
+  private bool m_isErrorFree = true;
   private int m_ServerId = 0;
 
   private UserData m_LoginUserData = null;
@@ -298,7 +298,10 @@ public class CDSlib
               else
               {
                 //number already exists in list -> add another public number to this entry
-                user.GroupNumbers[iTmp].PublicNumbers.Add(numberEntry.PublicNumber);
+                if (numberEntry.PublicNumber != null)
+                {
+                  user.GroupNumbers[iTmp].PublicNumbers.Add(numberEntry.PublicNumber);
+                }
               }
             }
             else
@@ -321,7 +324,10 @@ public class CDSlib
               else
               {
                 //number already exists in list -> add another public number to this entry
-                user.UserNumbers[iTmp].PublicNumbers.Add(numberEntry.PublicNumber);
+                if (numberEntry.PublicNumber != null)
+                {
+                  user.UserNumbers[iTmp].PublicNumbers.Add(numberEntry.PublicNumber);
+                }
               }
             }
           }

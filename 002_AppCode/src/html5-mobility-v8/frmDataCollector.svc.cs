@@ -123,13 +123,16 @@ public class DataCollector : IDataCollector
         /*********************************************
          * Stop Dataworker Threads
          *********************************************/
-        for (int i = 0; i < ms_Config.Settings.Logins.Rows.Count; i++)
+        for (int i = 0; i < ms_lDataWorker.Count; i++)
         {
             ms_lDataWorker[i] = null;
         }
 
-        ms_PictureWorker.m_PictureWorkerTimer.Stop();
-        ms_PictureWorker.m_PictureWorkerTimer.Close();
+        if (ms_PictureWorker != null && ms_PictureWorker.m_PictureWorkerTimer != null)
+        {
+            ms_PictureWorker.m_PictureWorkerTimer.Stop();
+            ms_PictureWorker.m_PictureWorkerTimer.Close();
+        }
         ms_PictureWorker = null;
 
         if (ms_PhonebookWorker != null)
@@ -231,7 +234,8 @@ public class DataCollector : IDataCollector
         String sNonce;
         try
         {
-            if (string.IsNullOrEmpty(username) == true || string.IsNullOrEmpty(password) == true || Common.IsNumeric(serverId) == false)
+            if (string.IsNullOrEmpty(username) == true || string.IsNullOrEmpty(password) == true || Common.IsNumeric(serverId) == false
+                || int.Parse(serverId) < 0 || int.Parse(serverId) >= ms_lDataWorker.Count)
             {
                 SendResponseCode(HttpStatusCode.BadRequest, "Bad Request", "Missing or invalid user credentials!", "Login");
                 return false;

@@ -165,6 +165,7 @@ public class PBXPhonebookWorker
                     // Initial build
                     if (m_State == ServiceState.Starting)
                     {
+                        m_PBXPhonebook.Entries.Clear();
                         if (BuildPBXPhonebook() == false)
                         {
                             throw new Exception("PBXPhonebook building failed!");
@@ -273,6 +274,7 @@ public class PBXPhonebookWorker
         {
             ms_cLog.TraceException(ex, true);
             ms_cLog.TraceError("LoadPBXPhonebook", "Exception occured. Aborting...");
+            m_PBXPhonebookWorkerTimer.Start();
         }
     }
 
@@ -967,7 +969,7 @@ public class PBXPhonebookWorker
                         {
                             if (pbExNum.m_bHide == false)
                             {
-                                if (pbExNum.m_strNumber.StartsWith("+"))
+                                if (pbExNum.m_strNumber.StartsWith("+") || pbExNum.m_strNumber.Contains("@"))
                                 {
                                     m_PBXPhonebook.Entries[remRefId].PublicNumbers.Add(pbExNum.m_lRefID, pbExNum.m_strNumber);
                                     ms_cLog.TraceVerbose("UpdatePBXPhonebook", "External Public Number added -> " + pbExNum.m_strNumber + " (Ref Id " + pbExNum.m_lRefID.ToString() + " / Entity ID " + pbExNum.m_EntityID.m_iEntityID.ToString() + " / Site " + pbExNum.m_EntityID.m_iSiteID.ToString() + ")");
