@@ -269,15 +269,15 @@ public class CDSlib
         UserNumberMappingViewEntrySortableCollection numberMappings = m_PhoneClientFacade.GetUserAndGroupMappings(user.UserId).CreateSortableFilterCollection();
         if (numberMappings.Count > 0)
         {
-          int iTmp = -1;
+          int iNumberIndex = -1;
           UserNumberEntry uNumberEntry = null;
           GroupNumberEntry gNumberEntry = null;
           foreach (UserNumberMappingViewEntry numberEntry in numberMappings)
           {
             if (numberEntry.GroupNumber)
             {
-              iTmp = user.GetInternalNumberIndex(numberEntry.InternalNumber, true);
-              if (iTmp == -1)
+              iNumberIndex = user.GetInternalNumberIndex(numberEntry.InternalNumber, true);
+              if (iNumberIndex == -1)
               {
                 gNumberEntry = new GroupNumberEntry();
                 if (numberEntry.Name != null)
@@ -300,14 +300,14 @@ public class CDSlib
                 //number already exists in list -> add another public number to this entry
                 if (numberEntry.PublicNumber != null)
                 {
-                  user.GroupNumbers[iTmp].PublicNumbers.Add(numberEntry.PublicNumber);
+                  user.GroupNumbers[iNumberIndex].PublicNumbers.Add(numberEntry.PublicNumber);
                 }
               }
             }
             else
             {
-              iTmp = user.GetInternalNumberIndex(numberEntry.InternalNumber, false);
-              if (iTmp == -1)
+              iNumberIndex = user.GetInternalNumberIndex(numberEntry.InternalNumber, false);
+              if (iNumberIndex == -1)
               {
                 uNumberEntry = new UserNumberEntry();
                 if (numberEntry.InternalNumber != null)
@@ -326,7 +326,7 @@ public class CDSlib
                 //number already exists in list -> add another public number to this entry
                 if (numberEntry.PublicNumber != null)
                 {
-                  user.UserNumbers[iTmp].PublicNumbers.Add(numberEntry.PublicNumber);
+                  user.UserNumbers[iNumberIndex].PublicNumbers.Add(numberEntry.PublicNumber);
                 }
               }
             }

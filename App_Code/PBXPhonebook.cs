@@ -69,23 +69,23 @@ public class PBXPhonebook
 
     public string GetPBXPhonebookTraceText()
     {
-        StringBuilder tracertTxt = new StringBuilder();
+        StringBuilder traceText = new StringBuilder();
 
-        tracertTxt.Append("\r\n----------------------------------------------\r\n");
-        tracertTxt.Append(" PBX Phonebook\r\n");
-        tracertTxt.Append("----------------------------------------------\r\n");
-        tracertTxt.Append("Username / Type / State ID / Site ID / Entity ID / Ref ID\r\n");
+        traceText.Append("\r\n----------------------------------------------\r\n");
+        traceText.Append(" PBX Phonebook\r\n");
+        traceText.Append("----------------------------------------------\r\n");
+        traceText.Append("Username / Type / State ID / Site ID / Entity ID / Ref ID\r\n");
 
         foreach (PBXPhonebookEntry entry in m_PbxPhonebook.Values)
         {
-            tracertTxt.Append(entry.Name + " / " + GetEntityTypeName(entry.Type) + " / ");
-            tracertTxt.Append(entry.StateId.ToString() + " / " + entry.SiteId.ToString() + " / ");
-            tracertTxt.Append(entry.EntityID.ToString() + " / " + entry.RefId.ToString() + "\r\n");
+            traceText.Append(entry.Name + " / " + GetEntityTypeName(entry.Type) + " / ");
+            traceText.Append(entry.StateId.ToString() + " / " + entry.SiteId.ToString() + " / ");
+            traceText.Append(entry.EntityID.ToString() + " / " + entry.RefId.ToString() + "\r\n");
         }
 
-        tracertTxt.Append("----------------------------------------------\r\n");
+        traceText.Append("----------------------------------------------\r\n");
 
-        return tracertTxt.ToString();
+        return traceText.ToString();
     }
 
     public string GetEntityTypeName(int type)

@@ -147,7 +147,7 @@ public class PBXPhonebookWorker
     private void LoadPBXPhonebook(object sender, ElapsedEventArgs e)
     {
         long checksum = 0;
-        bool stepOne = false;
+        bool isUpdated = false;
         bool ForceFullReload = false;
 
         // Check if full reload is needed
@@ -174,11 +174,11 @@ public class PBXPhonebookWorker
                     // Changed build
                     else if (m_State == ServiceState.Running)
                     {
-                        stepOne = UpdatePBXPhonebook();
+                        isUpdated = UpdatePBXPhonebook();
                     }
 
                     // Build complete
-                    if (m_State == ServiceState.Starting || stepOne == true)
+                    if (m_State == ServiceState.Starting || isUpdated == true)
                     {
                         // -- BUILD STATES --
                         lock (m_PBXPhonebookStates)

@@ -214,12 +214,12 @@ public class DataCollector : IDataCollector
     {
         try
         {
-            String sNone = SecurityHelper.GetNonce();
-            HttpContext.Current.Session["Nonce"] = sNone;
+            String sNonce = SecurityHelper.GetNonce();
+            HttpContext.Current.Session["Nonce"] = sNonce;
 
-            ms_cLog.TraceInfo("GetNonce", "{0} / {1}", HttpContext.Current.Session.SessionID, sNone);
+            ms_cLog.TraceInfo("GetNonce", "{0} / {1}", HttpContext.Current.Session.SessionID, sNonce);
 
-            return sNone;
+            return sNonce;
         }
         catch (Exception e)
         {
