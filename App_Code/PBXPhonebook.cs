@@ -92,11 +92,11 @@ public class PBXPhonebook
     {
         switch (type)
         {
-            case 0: return "GPBEntry";
-            case 1: return "User";
-            case 2: return "Group";
-            case 3: return "PPBEntry";
-            case 4: return "Site";
+            case (int)EntityType.GlobalPhonebookEntry: return "GPBEntry";
+            case (int)EntityType.User: return "User";
+            case (int)EntityType.Group: return "Group";
+            case (int)EntityType.PersonalPhonebookEntry: return "PPBEntry";
+            case (int)EntityType.Site: return "Site";
             default: return "Unknown";
         }
     }

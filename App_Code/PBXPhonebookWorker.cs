@@ -1098,19 +1098,19 @@ public class PBXPhonebookWorker
     {
         switch (id)
         {
-            case (0):
+            case (int)PBXPhonebook.EntityType.GlobalPhonebookEntry:
                 return "Global Phonebook Entry";
 
-            case (1):
+            case (int)PBXPhonebook.EntityType.User:
                 return "User";
 
-            case (2):
+            case (int)PBXPhonebook.EntityType.Group:
                 return "Group";
 
-            case (3):
+            case (int)PBXPhonebook.EntityType.PersonalPhonebookEntry:
                 return "Personal Phonebook Entry";
 
-            case (4):
+            case (int)PBXPhonebook.EntityType.Site:
                 return "Site";
 
             default:
